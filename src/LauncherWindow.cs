@@ -307,7 +307,7 @@ namespace CyviVex
             };
             AddNav(nav, "✦", "INICIO", ShowHome);
             AddNav(nav, "⬇", "DESCARGAR JUEGO", ShowDownload);
-            AddNav(nav, "▤", "NOTICIAS", () => OpenUrl(AccountUrl));
+            AddNav(nav, "▤", "NOTICIAS", ShowNews);
             AddNav(nav, "⌖", "REALMLISTS", ShowRealms);
             body.Children.Add(nav);
 
