@@ -615,6 +615,7 @@ namespace CyviVex
             footerText = new TextBlock { Text = "WoW Templar Launcher · Cliente 3.3.5a", Foreground = new SolidColorBrush(MediaColor.FromRgb(207, 228, 239)), FontSize = 12, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 28, 0, 0) };
             page.Children.Add(footerText);
             SetPage(page);
+            CheckRealmStatus();
         }
 
         private TextBlock IcyTitle(string text, double size, Thickness margin)
