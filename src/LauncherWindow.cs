@@ -1223,6 +1223,12 @@ namespace CyviVex
             // The host is copied so that a selection made while the check runs does not change
             // which host this check connects to.
             string host = selectedHost;
+            // A host written as "name:port", which the add form accepts, is checked on that port;
+            // any other host on 3724.
+            string address = host;
+            int port;
+            int colon = host.LastIndexOf(':');
+            if (colon > 0 && int.TryParse(host.Substring(colon + 1), out port)) address = host.Substring(0, colon); else port = 3724;
             Task.Run(() =>
             {
                 bool online = false;
@@ -1230,10 +1236,10 @@ namespace CyviVex
                 {
                     using (TcpClient client = new TcpClient())
                     {
-                        // The connection attempt on port 3724 is given 1800 ms. The wait handle
-                        // also signals when the connection fails, so Connected decides the result,
-                        // not the signal alone.
-                        IAsyncResult result = client.BeginConnect(host, 3724, null, null);
+                        // The connection attempt on the realm's port is given 1800 ms. The wait
+                        // handle also signals when the connection fails, so Connected decides the
+                        // result, not the signal alone.
+                        IAsyncResult result = client.BeginConnect(address, port, null, null);
                         // On timeout the pending attempt is abandoned and the using block disposes
                         // the client.
                         online = result.AsyncWaitHandle.WaitOne(1800) && client.Connected;
@@ -1242,9 +1248,11 @@ namespace CyviVex
                 }
                 catch { online = false; }
                 // The socket work runs on the pool, so the result is sent back to the UI thread.
-                // The busy flag is cleared there too, which keeps it single-threaded.
+                // The busy flag is cleared there too, which keeps it single-threaded. A realm
+                // chosen while this check ran gets its own check instead of this result.
                 Dispatcher.BeginInvoke((Action)delegate
                 {
+                    if (host != selectedHost) { statusChecking = false; CheckRealmStatus(); return; }
                     if (statusText != null) statusText.Text = online ? "REINO EN LÍNEA" : "REINO NO DISPONIBLE";
                     statusChecking = false;
                 });
