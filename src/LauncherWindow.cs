@@ -69,7 +69,7 @@ namespace CyviVex
         private readonly List<Ellipse> flakes = new List<Ellipse>();
         private readonly Brush ice = new SolidColorBrush(MediaColor.FromRgb(0x75, 0xE8, 0xFF));
         private readonly Brush gold = new SolidColorBrush(MediaColor.FromRgb(0xEF, 0xBD, 0x53));
-        private readonly Brush panel = new SolidColorBrush(MediaColor.FromArgb(0xEE, 0x04, 0x12, 0x22));
+        private readonly Brush panelFill = new SolidColorBrush(MediaColor.FromArgb(0xEE, 0x04, 0x12, 0x22));
 
         public LauncherWindow()
         {
@@ -712,7 +712,7 @@ namespace CyviVex
             panel.Children.Add(new TextBlock { Text = "Conoce las novedades de WoW Templar.", Foreground = ice, FontSize = 15, Margin = new Thickness(0, 6, 0, 20) });
             Border card = new Border
             {
-                Background = this.panel,
+                Background = panelFill,
                 BorderBrush = new SolidColorBrush(MediaColor.FromArgb(150, 63, 125, 155)),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(10),
