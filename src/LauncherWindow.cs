@@ -193,7 +193,7 @@ namespace CyviVex
                 Margin = new Thickness(25, 0, 0, 0)
             };
             string logoFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "launcher-logo.png");
-            Image spiral = new Image
+            Image logoImage = new Image
             {
                 Width = 108,
                 Height = 68,
@@ -207,7 +207,7 @@ namespace CyviVex
                 logo.UriSource = new Uri(logoFile);
                 logo.CacheOption = BitmapCacheOption.OnLoad;
                 logo.EndInit();
-                spiral.Source = logo;
+                logoImage.Source = logo;
             }
 
             StackPanel titles = new StackPanel
@@ -246,7 +246,7 @@ namespace CyviVex
             titles.Children.Add(wow);
             titles.Children.Add(edition);
 
-            brand.Children.Add(spiral);
+            brand.Children.Add(logoImage);
             brand.Children.Add(titles);
             grid.Children.Add(brand);
             // DragMove throws when the left button is not down, so that exception is caught here.
@@ -412,26 +412,26 @@ namespace CyviVex
 
             // Dibuja el marco como un circuito con el color del boton: trazos finos
             // a lo largo del borde y pequenos nodos redondos en algunos puntos.
-            GeometryGroup loop = new GeometryGroup();
-            loop.Children.Add(System.Windows.Media.Geometry.Parse(
+            GeometryGroup circuit = new GeometryGroup();
+            circuit.Children.Add(System.Windows.Media.Geometry.Parse(
                 "M 9,4 L 27,4 M 37,4 L 88,4 Q 96,4 96,12 L 96,18 Q 96,23 91,23 L 82,23 L 82,27 L 29,27 M 20,27 L 11,27 Q 4,27 4,20 L 4,12 L 11,5 M 10,8 L 28,8 M 38,8 L 87,8 Q 92,8 92,13 L 92,18 Q 92,20 89,20 L 79,20"));
-            loop.Children.Add(new EllipseGeometry(new Point(32, 4), 1.30, 1.30));
-            loop.Children.Add(new EllipseGeometry(new Point(95, 24), 1.30, 1.30));
-            loop.Children.Add(new EllipseGeometry(new Point(24, 27), 1.30, 1.30));
-            loop.Children.Add(new EllipseGeometry(new Point(78, 27), 1.30, 1.30));
-            loop.Children.Add(new EllipseGeometry(new Point(11, 5), 1.30, 1.30));
-            FrameworkElementFactory ring = new FrameworkElementFactory(typeof(System.Windows.Shapes.Path));
-            ring.Name = "CircuitTrace";
-            ring.SetValue(System.Windows.Shapes.Path.DataProperty, loop);
-            ring.SetBinding(System.Windows.Shapes.Shape.StrokeProperty, new System.Windows.Data.Binding("Tag") { RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent });
-            ring.SetValue(System.Windows.Shapes.Shape.StrokeThicknessProperty, 1.25);
-            ring.SetValue(System.Windows.Shapes.Shape.StrokeLineJoinProperty, PenLineJoin.Round);
-            ring.SetValue(System.Windows.Shapes.Shape.StrokeStartLineCapProperty, PenLineCap.Round);
-            ring.SetValue(System.Windows.Shapes.Shape.StrokeEndLineCapProperty, PenLineCap.Round);
+            circuit.Children.Add(new EllipseGeometry(new Point(32, 4), 1.30, 1.30));
+            circuit.Children.Add(new EllipseGeometry(new Point(95, 24), 1.30, 1.30));
+            circuit.Children.Add(new EllipseGeometry(new Point(24, 27), 1.30, 1.30));
+            circuit.Children.Add(new EllipseGeometry(new Point(78, 27), 1.30, 1.30));
+            circuit.Children.Add(new EllipseGeometry(new Point(11, 5), 1.30, 1.30));
+            FrameworkElementFactory trace = new FrameworkElementFactory(typeof(System.Windows.Shapes.Path));
+            trace.Name = "CircuitTrace";
+            trace.SetValue(System.Windows.Shapes.Path.DataProperty, circuit);
+            trace.SetBinding(System.Windows.Shapes.Shape.StrokeProperty, new System.Windows.Data.Binding("Tag") { RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent });
+            trace.SetValue(System.Windows.Shapes.Shape.StrokeThicknessProperty, 1.25);
+            trace.SetValue(System.Windows.Shapes.Shape.StrokeLineJoinProperty, PenLineJoin.Round);
+            trace.SetValue(System.Windows.Shapes.Shape.StrokeStartLineCapProperty, PenLineCap.Round);
+            trace.SetValue(System.Windows.Shapes.Shape.StrokeEndLineCapProperty, PenLineCap.Round);
             // Fill stretches the roughly 100 × 30 unit trace to whatever size the button has.
-            ring.SetValue(System.Windows.Shapes.Shape.StretchProperty, Stretch.Fill);
-            ring.SetValue(UIElement.IsHitTestVisibleProperty, false);
-            ring.SetValue(UIElement.EffectProperty, new DropShadowEffect { Color = accent, BlurRadius = 9, ShadowDepth = 0, Opacity = .90 });
+            trace.SetValue(System.Windows.Shapes.Shape.StretchProperty, Stretch.Fill);
+            trace.SetValue(UIElement.IsHitTestVisibleProperty, false);
+            trace.SetValue(UIElement.EffectProperty, new DropShadowEffect { Color = accent, BlurRadius = 9, ShadowDepth = 0, Opacity = .90 });
 
             FrameworkElementFactory content = new FrameworkElementFactory(typeof(ContentPresenter));
             content.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
@@ -446,7 +446,7 @@ namespace CyviVex
 
             outer.AppendChild(frame);
             outer.AppendChild(inset);
-            outer.AppendChild(ring);
+            outer.AppendChild(trace);
             outer.AppendChild(content);
             template.VisualTree = outer;
 
@@ -628,10 +628,10 @@ namespace CyviVex
             brush.GradientStops.Add(new GradientStop(MediaColor.FromRgb(104, 193, 238), 1));
             // Word spaces become en spaces and letters are joined with thin spaces, so gaps
             // between words stay wider than gaps between letters.
-            string ripple = String.Join("\u2009", text.Select(ch => ch == ' ' ? "\u2002" : ch.ToString()).ToArray());
+            string spacedText = String.Join("\u2009", text.Select(ch => ch == ' ' ? "\u2002" : ch.ToString()).ToArray());
             return new TextBlock
             {
-                Text = ripple,
+                Text = spacedText,
                 Foreground = brush,
                 FontFamily = new FontFamily("Georgia"),
                 FontSize = size,
@@ -720,11 +720,11 @@ namespace CyviVex
             };
             card.Child = new TextBlock { Text = "Visita la página oficial para ver avisos, eventos y actualizaciones del reino.", Foreground = Brushes.White, FontSize = 16, TextWrapping = TextWrapping.Wrap };
             panel.Children.Add(card);
-            Button act = MakeButton("ABRIR PÁGINA OFICIAL", false);
-            act.HorizontalAlignment = HorizontalAlignment.Left;
-            act.Margin = new Thickness(0, 15, 0, 0);
-            act.Click += delegate { OpenUrl(AccountUrl); };
-            panel.Children.Add(act);
+            Button openPage = MakeButton("ABRIR PÁGINA OFICIAL", false);
+            openPage.HorizontalAlignment = HorizontalAlignment.Left;
+            openPage.Margin = new Thickness(0, 15, 0, 0);
+            openPage.Click += delegate { OpenUrl(AccountUrl); };
+            panel.Children.Add(openPage);
             SetPage(panel);
         }
 
