@@ -864,7 +864,6 @@ namespace CyviVex
             // The text boxes are read here because the user may have typed a path instead of using
             // the folder dialogs.
             downloadFolder = downloadFolderBox == null ? downloadFolder : downloadFolderBox.Text.Trim();
-            SaveConfig();
             extractFolder = extractFolderBox == null ? extractFolder : extractFolderBox.Text.Trim();
             SaveConfig();
             if (String.IsNullOrWhiteSpace(downloadFolder) || String.IsNullOrWhiteSpace(extractFolder))
